@@ -339,8 +339,8 @@ namespace BraleVex
 
             if (!Directory.Exists(patchSource))
             {
-                Directory.CreateDirectory(patchSource);
-                File.WriteAllText(Path.Combine(patchSource, "pelratro_viethoa_note.txt"), "Bản dịch phát hành bởi Team 102.");
+                DarkMessageBox.Show(this, $"Không tìm thấy bản Việt hóa của game {_game.name}.\n\nVui lòng đặt bản dịch vào thư mục:\n{patchSource}", "Lỗi Cài Đặt", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
             }
 
             _progressBar.Visible = true;

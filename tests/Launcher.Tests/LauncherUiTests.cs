@@ -155,6 +155,23 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void InstallWithoutAPatchFolderIsRefused()
+        {
+            File.WriteAllText(FoundExe, "exe");
+            GameItem game = new GameItem { id = "t102-no-patch", name = "T102FoundGame", exe_names = new[] { "T102FoundGame.exe" } };
+            GameDetector.ScanAllGames(new List<GameItem> { game });
+
+            using (GameDetailDialog dialog = new GameDetailDialog(game, null))
+            {
+                System.Windows.Forms.Timer clicker = ClickInNextMessageBox("OK");
+                Click(All(dialog).OfType<Button>().First(b => b.Text.Contains("CÀI ĐẶT")));
+                Assert.False(clicker.Enabled);
+            }
+            Assert.False(game.IsPatched);
+            Assert.False(Directory.Exists(Path.Combine(BaseDir, "patches", game.id)));
+        }
+
+        [Fact]
         public void StartWritesUnhandledUiExceptionsToErrorLog()
         {
             WriteCatalog("T102First");

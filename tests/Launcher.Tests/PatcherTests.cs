@@ -53,6 +53,8 @@ namespace Launcher.Tests
             Assert.Equal("nested", File.ReadAllText(Path.Combine(gameDir, "Data", "lang.txt")));
             Assert.True(game.IsPatched);
             Assert.Equal(100, progress[progress.Count - 1]);
+            // Cài lại lần nữa: bản sao lưu vẫn là bản gốc.
+            Assert.True(PatcherEngine.ApplyPatchFromFolder(gameDir, Path.Combine(_dir, "patch"), game, null, out err), err);
 
             Assert.True(PatcherEngine.RollbackGame(gameDir, out err), err);
             Assert.Equal("original", File.ReadAllText(Path.Combine(gameDir, "data.txt")));
