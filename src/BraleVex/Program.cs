@@ -1,10 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.IO;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 
 namespace BraleVex
 {
@@ -19,14 +15,14 @@ namespace BraleVex
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 
                 // 2. Gắn trình ghi log cho lỗi thread-UI (WinForms)
-                Application.ThreadException += new System.Threading.ThreadExceptionEventHandler((s, args) => {
+                Application.ThreadException += (s, args) => {
                     try { File.AppendAllText("error.log", DateTime.Now + " [UI]: " + args.Exception.ToString() + "\n\n"); } catch { }
-                });
+                };
 
                 // 3. Gắn trình ghi log cho lỗi thread-Background/Domain
-                AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler((s, args) => {
+                AppDomain.CurrentDomain.UnhandledException += (s, args) => {
                     try { File.AppendAllText("error.log", DateTime.Now + " [Domain]: " + args.ExceptionObject.ToString() + "\n\n"); } catch { }
-                });
+                };
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
